@@ -6,7 +6,7 @@ using Microsoft.CSharp.RuntimeBinder;
 
 namespace LookToolAddin
 {
-    internal class TableGenService
+    internal partial class TableGenService
     {
         private static dynamic GetComWorksheet(dynamic workbook, string worksheetName)
         {

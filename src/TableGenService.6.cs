@@ -1,5 +1,3 @@
-using LookToolAddin.Models;
-
 namespace LookToolAddin
 {
     internal partial class TableGenService

@@ -3,8 +3,6 @@ using System.Drawing.Imaging;
 using System.Windows;
 using ClosedXML.Excel;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Architecture;
-using Autodesk.Revit.DB.Electrical;
 using Microsoft.CSharp.RuntimeBinder;
 
 namespace LookToolAddin
