@@ -38,7 +38,7 @@ namespace LookToolAddin
     /// </summary>
     internal class UpdateService
     {
-        private const string ApiBaseUrl = "https://tool.updates.example";
+        private static string ApiBaseUrl => Environment.GetEnvironmentVariable("LOOKTOOL_UPDATE_URL") ?? "https://tool.updates.example";
         private static readonly TimeSpan CheckInterval = TimeSpan.FromHours(6);
         private const string CurrentVersion = "0.2.16";
         private readonly string _stampPath = Path.Combine(
