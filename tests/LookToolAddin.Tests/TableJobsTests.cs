@@ -15,6 +15,14 @@ namespace LookToolAddin.Tests
 
         private static View ViewOf(Document doc, TableLinkRow row) => (View)doc.GetElement(new ElementId(row.ViewId));
 
+        /// <summary>A link to a two-column csv file, drawn into a new drafting view.</summary>
+        private TableLinkRow AppliedLink(TableGenService service)
+        {
+            TableLinkRow row = service.BuildNewLink(_scratch.WriteText("doors.csv", "Item,Qty\n"));
+            service.CreateOrUpdate(row);
+            return row;
+        }
+
         [Fact]
         public void AddTables_ListsRegionsAndBuildsAUniqueNewLink()
         {
@@ -192,8 +200,7 @@ namespace LookToolAddin.Tests
         {
             Document doc = _scratch.NewProject();
             var service = new TableGenService(doc);
-            TableLinkRow row = service.BuildNewLink(_scratch.WriteText("doors.csv", "Item,Qty\n"));
-            service.CreateOrUpdate(row);
+            TableLinkRow row = AppliedLink(service);
             int viewId = row.ViewId;
             Scratch.Run(doc, () => ViewOf(doc, row).Name = "Renamed");
             row.ViewId = 999999;
@@ -211,8 +218,7 @@ namespace LookToolAddin.Tests
         {
             Document doc = _scratch.NewProject();
             var service = new TableGenService(doc);
-            TableLinkRow row = service.BuildNewLink(_scratch.WriteText("doors.csv", "Item,Qty\n"));
-            service.CreateOrUpdate(row);
+            TableLinkRow row = AppliedLink(service);
 
             TableLinkRow copy = service.Duplicate(row);
             Assert.NotEqual(row.Guid, copy.Guid);
@@ -263,8 +269,7 @@ namespace LookToolAddin.Tests
         {
             Document doc = _scratch.NewProject();
             var service = new TableGenService(doc);
-            TableLinkRow row = service.BuildNewLink(_scratch.WriteText("doors.csv", "Item,Qty\n"));
-            service.CreateOrUpdate(row);
+            TableLinkRow row = AppliedLink(service);
 
             TableLinkRecord record = Assert.Single(new TableGenService(doc).LoadProfile().Links);
 
