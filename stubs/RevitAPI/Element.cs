@@ -88,7 +88,7 @@ namespace Autodesk.Revit.DB
         }
 
         /// <summary>A copy not yet in the document, with its own entities and parameters.</summary>
-        internal virtual Element Copy(string name)
+        internal Element Copy(string name)
         {
             var copy = (Element)MemberwiseClone();
             copy._name = name;

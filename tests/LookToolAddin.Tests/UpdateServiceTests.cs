@@ -21,13 +21,18 @@ namespace LookToolAddin.Tests
         private readonly StringWriter _output = new StringWriter();
         private HttpListener _server;
 
+        /// <summary>Puts the repository's stubs/ folder, with Explorer's stand-in, on PATH once.</summary>
+        static UpdateServiceTests()
+        {
+            string root = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(root, "stubs", "explorer.exe"))) root = Path.GetDirectoryName(root);
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        }
+
         public UpdateServiceTests()
         {
             File.Delete(StampPath);
             if (Directory.Exists(Downloads)) Directory.Delete(Downloads, true);
-            string stubs = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(stubs, "stubs", "explorer.exe"))) stubs = Path.GetDirectoryName(stubs);
-            Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             Console.SetOut(_output);
         }
 
