@@ -699,12 +699,11 @@ namespace LookToolAddin {
                     }
                     HorizontalTextAlignment alignment = GetTextAlignment(cell.HorizontalAlignment);
                     double textX = x;
-                    // For right alignment the anchor is one padding in from the cell's right edge.
-                    // Starting from the left-padded x means the right padding is effectively
-                    // counted twice, while centred text sits at the column's midpoint plus the
-                    // left padding.
+                    // For right alignment the anchor is one padding in from the cell's right edge,
+                    // so both the left padding already in x and the right padding come off. Centred
+                    // text sits at the column's midpoint plus the left padding.
                     if (alignment == HorizontalTextAlignment.Right) {
-                        textX = x + columnWidths[c] - RenderSettings.CellPaddingFeet;
+                        textX = x + columnWidths[c] - 2 * RenderSettings.CellPaddingFeet;
                     }
                     else if (alignment == HorizontalTextAlignment.Center) {
                         textX = x + columnWidths[c] / 2;
@@ -745,7 +744,8 @@ namespace LookToolAddin {
                 return;
             }
             try {
-                Autodesk.Revit.DB.Parameter parameter = note.get_Parameter(BuiltInParameter.TEXT_SIZE);
+                // Text size is a parameter of the note's type, so it is set there.
+                Autodesk.Revit.DB.Parameter parameter = note.Document.GetElement(note.GetTypeId()).get_Parameter(BuiltInParameter.TEXT_SIZE);
                 // Read-only or missing size parameters are left alone. Any exception is swallowed
                 // so one note cannot stop the drawing.
                 if (parameter != null && !parameter.IsReadOnly) {

@@ -23,6 +23,8 @@ namespace LookToolAddin
 
             dynamic excel = null;
             dynamic workbook = null;
+            dynamic sheet = null;
+            dynamic range = null;
 
             try
             {
@@ -33,8 +35,8 @@ namespace LookToolAddin
 
                 workbook = excel.Workbooks.Open(path);
 
-                dynamic sheet = GetComWorksheet(workbook, worksheetName);
-                dynamic range = GetComRange(sheet, regionName);
+                sheet = GetComWorksheet(workbook, worksheetName);
+                range = GetComRange(sheet, regionName);
 
                 // Counts and offsets arrive as COM variants; converting keeps the loops and cell
                 // math on int.
@@ -99,6 +101,8 @@ namespace LookToolAddin
                 }
                 catch { }
 
+                ReleaseComObject(range);
+                ReleaseComObject(sheet);
                 ReleaseComObject(workbook);
                 ReleaseComObject(excel);
             }

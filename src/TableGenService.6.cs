@@ -20,7 +20,7 @@ namespace LookToolAddin
                 TextOrientation = GetComTextOrientation(cell.Orientation),
                 Bold = SafeComBool(cell.Font.Bold),
                 Italic = SafeComBool(cell.Font.Italic),
-                Underline = SafeComBool(cell.Font.Underline),
+                Underline = GetComUnderline(cell.Font.Underline),
                 FontSizeFeet = GetComFontSize(cell.Font.Size),
                 FontName = GetComFontName(cell.Font.Name)
             };

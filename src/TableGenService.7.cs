@@ -74,9 +74,10 @@ namespace LookToolAddin
             try
             {
                 int value = Convert.ToInt32(orientation);
-                // Both vertical angles and the value 255 (stacked text) map to rotated; any other
-                // angle, including small tilts, stays horizontal.
-                if (value == 90 || value == -90 || value == 255) { return 1; }
+                // Both vertical angles and stacked text (255, or xlVertical, -4166, through
+                // automation) map to rotated; any other angle, including small tilts, stays
+                // horizontal.
+                if (value == 90 || value == -90 || value == 255 || value == -4166) { return 1; }
             }
             catch { }
             return 0;
@@ -89,6 +90,19 @@ namespace LookToolAddin
                 if (value is bool) { return (bool)value; }
                 // Numeric flags count as true when non-zero, so -1 and 1 both read as bold.
                 return Convert.ToDouble(value) != 0.0;
+            }
+            catch { return false; }
+        }
+
+        private static bool GetComUnderline(dynamic value)
+        {
+            const int xlUnderlineStyleNone = -4142;
+            try
+            {
+                // Excel reports no underline as xlUnderlineStyleNone, not zero; every other style
+                // is underlined.
+                int style = Convert.ToInt32(value);
+                return style != xlUnderlineStyleNone && style != 0;
             }
             catch { return false; }
         }

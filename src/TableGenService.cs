@@ -307,6 +307,7 @@ namespace LookToolAddin
             // rather than sharing the source view.
             var copy = BuildNewLink(source.FilePath);
             copy.ViewName = GetUniqueViewName(source.ViewName + " Copy");
+            copy.ViewType = source.ViewType;
             copy.Worksheet = source.Worksheet;
             copy.Region = source.Region;
             copy.AutoSync = source.AutoSync;
@@ -627,9 +628,9 @@ namespace LookToolAddin
                 throw new InvalidOperationException("Could not add a schedule field required to host the imported table.");
             }
 
-            // Every field except the first is removed, last first, so removal does not shift the
-            // positions of fields not yet removed.
-            foreach (var fieldId in definition.GetFieldOrder().Skip(1).Reverse().ToList())
+            // Every field except the host field is removed, last first, so removal does not shift
+            // the positions of fields not yet removed.
+            foreach (var fieldId in definition.GetFieldOrder().Where(id => id != hostFieldId).Reverse().ToList())
             {
                 try { definition.RemoveField(fieldId); }
                 catch { }

@@ -14,7 +14,7 @@ namespace Autodesk.Revit.DB
 
         /// <summary>
         /// Opens a new project at the path, holding what a project from a template holds: project
-        /// information, a drafting view type, a text note type, a solid fill pattern, a filled
+        /// information, a drafting view type, a text note type (its TEXT_SIZE 2.5 mm), a solid fill pattern, a filled
         /// region type and one blank legend.
         /// </summary>
         public Document(string pathName)
@@ -23,7 +23,7 @@ namespace Autodesk.Revit.DB
             Create = new Creation.Document(this);
             ProjectInformation = Add(new ProjectInfo { Name = "Project Information" });
             Add(new ViewFamilyType { Name = "Drafting View", ViewFamily = ViewFamily.Drafting });
-            Add(new TextNoteType { Name = "2.5mm Arial" });
+            Add(new TextNoteType { Name = "2.5mm Arial" }).Parameters[BuiltInParameter.TEXT_SIZE] = new Parameter { Value = 2.5 / 304.8 };
             Add(new FillPatternElement { Name = "<Solid fill>" });
             Add(new FilledRegionType { Name = "Solid Black" });
             Add(new View(ViewType.Legend) { Name = "Legend 1" });

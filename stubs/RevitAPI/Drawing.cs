@@ -84,17 +84,20 @@ namespace Autodesk.Revit.DB
 
     public class TextNote : Element
     {
+        private ElementId _typeId;
+
         public string Text { get; private set; }
         public XYZ Coord { get; private set; }
         public HorizontalTextAlignment HorizontalAlignment { get; private set; }
 
-        /// <summary>A note drawn in the view, with a writable TEXT_SIZE parameter.</summary>
+        public ElementId GetTypeId() => _typeId;
+
+        /// <summary>A note drawn in the view; its text size is a parameter of its type, not of the note.</summary>
         public static TextNote Create(Document document, ElementId viewId, XYZ position, string text, TextNoteOptions options)
         {
             document.RequireTransaction();
             if (string.IsNullOrEmpty(text)) throw new ArgumentException("The text is empty.", nameof(text));
-            var note = new TextNote { Text = text, Coord = position, HorizontalAlignment = options.HorizontalAlignment, OwnerViewId = viewId };
-            note.Parameters[BuiltInParameter.TEXT_SIZE] = new Parameter();
+            var note = new TextNote { Text = text, Coord = position, HorizontalAlignment = options.HorizontalAlignment, _typeId = options.TypeId, OwnerViewId = viewId };
             return document.Add(note);
         }
     }

@@ -43,7 +43,8 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>
-    /// A new definition holds one field and offers it and one more as schedulable fields.
+    /// A new definition holds one field and offers it and one more (parameter -1002500, which a
+    /// key schedule can be hosted on) as schedulable fields.
     /// </summary>
     public class ScheduleDefinition
     {
@@ -51,7 +52,7 @@ namespace Autodesk.Revit.DB
         private readonly List<SchedulableField> _schedulableFields = new List<SchedulableField>
         {
             new SchedulableField(new ElementId(-1000002)),
-            new SchedulableField(new ElementId(-1000003))
+            new SchedulableField(new ElementId(-1002500))
         };
         private readonly List<ScheduleFilter> _filters = new List<ScheduleFilter>();
         private int _nextFieldId;

@@ -55,6 +55,7 @@ namespace LookToolAddin.Tests
             Document doc = _scratch.NewProject();
             var service = new TableGenService(doc);
             TableLinkRow row = service.BuildNewLink(_scratch.WriteWorkbook("doors.xlsx"));
+            row.TextSizeMillimeters = 3.5;
 
             service.CreateOrUpdate(row);
 
@@ -66,6 +67,8 @@ namespace LookToolAddin.Tests
             var fillType = (FilledRegionType)doc.GetElement(fill.GetTypeId());
             Assert.Equal("LookTool Cell Fill #FF0000", fillType.Name);
             Assert.Equal(255, fillType.ForegroundPatternColor.Red);
+            TextNote item = Owned<TextNote>(doc, view.Id)[0];
+            Assert.Equal(3.5 / 304.8, doc.GetElement(item.GetTypeId()).get_Parameter(BuiltInParameter.TEXT_SIZE).AsDouble(), 9);
             Assert.Equal(TableGenState.UpToDate, row.State);
             Assert.Contains(new TableGenService(doc).LoadProfile().Links, l => l.Guid == row.Guid && l.ViewId == view.Id.IntegerValue);
 
@@ -138,7 +141,8 @@ namespace LookToolAddin.Tests
             Assert.Equal(0xFF, body.GetTableCellStyle(1, 1).BackgroundColor.Red);
             Assert.True(body.GetTableCellStyle(0, 0).IsFontBold);
             Assert.True(schedule.GetTableData().GetSectionData(SectionType.Footer).HideSection);
-            Assert.Single(schedule.Definition.GetFieldOrder());
+            ScheduleFieldId host = Assert.Single(schedule.Definition.GetFieldOrder());
+            Assert.Equal(-1002500, schedule.Definition.GetField(host).GetSchedulableField().ParameterId.IntegerValue);
         }
 
         [Fact]
@@ -237,6 +241,9 @@ namespace LookToolAddin.Tests
             ElementId copyView = new ElementId(copy.ViewId);
             service.Delete(copy, true);
             Assert.Null(doc.GetElement(copyView));
+
+            row.ViewType = "Schedule";
+            Assert.Equal("Schedule", service.Duplicate(row).ViewType);
         }
 
         [Fact]
