@@ -1,9 +1,4 @@
 using System;
-using System.Drawing.Imaging;
-using System.Windows;
-using ClosedXML.Excel;
-using Autodesk.Revit.DB;
-using Microsoft.CSharp.RuntimeBinder;
 
 namespace LookToolAddin
 {

@@ -1,9 +1,5 @@
 using System;
-using System.Drawing.Imaging;
-using System.Linq;
 using System.Runtime.InteropServices;
-using Autodesk.Revit.UI;
-using ClosedXML.Excel;
 
 namespace LookToolAddin
 {

@@ -1,8 +1,4 @@
 using System;
-using Autodesk.Revit.DB;
-using Autodesk.Revit.UI;
-using ClosedXML.Excel;
-using Microsoft.CSharp.RuntimeBinder;
 
 namespace LookToolAddin
 {

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Runtime.Serialization.Json;
 using System.Text;
-using Autodesk.Revit.DB;
 
 namespace LookToolAddin
 {
