@@ -12,7 +12,7 @@ namespace LookToolAddin
             {
                 try
                 {
-                    return (dynamic)workbook.Worksheets.Item[worksheetName];
+                    return workbook.Worksheets.Item[worksheetName];
                 }
                 catch
                 {
@@ -21,7 +21,7 @@ namespace LookToolAddin
             }
 
             // COM collections are 1-based, so Item[1] is the first worksheet.
-            return (dynamic)workbook.Worksheets.Item[1];
+            return workbook.Worksheets.Item[1];
         }
 
         private static dynamic GetComRange(dynamic worksheet, string regionName)
@@ -32,7 +32,7 @@ namespace LookToolAddin
                 var normalizedRegionName = regionName.Trim();
                 try
                 {
-                    return (dynamic)worksheet.Range[normalizedRegionName];
+                    return worksheet.Range[normalizedRegionName];
                 }
                 catch
                 {
@@ -47,14 +47,14 @@ namespace LookToolAddin
                         string printAreaAddress = Convert.ToString(worksheet.PageSetup.PrintArea);
                         if (!string.IsNullOrWhiteSpace(printAreaAddress))
                         {
-                            return (dynamic)worksheet.Range[printAreaAddress];
+                            return worksheet.Range[printAreaAddress];
                         }
                     }
                     // Fall through to the worksheet's used range when the saved region is unavailable.
                 }
             }
 
-            return (dynamic)worksheet.UsedRange;
+            return worksheet.UsedRange;
         }
     }
 }

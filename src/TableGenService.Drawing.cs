@@ -659,7 +659,7 @@ namespace LookToolAddin {
             for (int r = 0; r <= rowCount; r++) {
                 XYZ start = new XYZ(origin.X, y, 0);
                 XYZ end = new XYZ(origin.X + totalWidth, y, 0);
-                Autodesk.Revit.DB.DetailCurve curve = _doc.Create.NewDetailCurve(view, Line.CreateBound(start, end));
+                DetailCurve curve = _doc.Create.NewDetailCurve(view, Line.CreateBound(start, end));
                 if (curve != null) {
                     result.Add(curve.Id.IntegerValue);
                 }
@@ -670,7 +670,7 @@ namespace LookToolAddin {
             for (int c = 0; c <= columnWidths.Length; c++) {
                 XYZ start = new XYZ(x, origin.Y, 0);
                 XYZ end = new XYZ(x, origin.Y - totalHeight, 0);
-                Autodesk.Revit.DB.DetailCurve curve = _doc.Create.NewDetailCurve(view, Line.CreateBound(start, end));
+                DetailCurve curve = _doc.Create.NewDetailCurve(view, Line.CreateBound(start, end));
                 if (curve != null) {
                     result.Add(curve.Id.IntegerValue);
                 }
@@ -731,7 +731,7 @@ namespace LookToolAddin {
             // The ids are copied before looping. Ids whose elements no longer exist are skipped,
             // and the list is always reset afterwards.
             foreach (int id in (row.GeneratedElementIds ?? new List<int>()).ToList()) {
-                Autodesk.Revit.DB.Element element = _doc.GetElement(new ElementId(id));
+                Element element = _doc.GetElement(new ElementId(id));
                 if (element != null) {
                     _doc.Delete(element.Id);
                 }
@@ -745,7 +745,7 @@ namespace LookToolAddin {
             }
             try {
                 // Text size is a parameter of the note's type, so it is set there.
-                Autodesk.Revit.DB.Parameter parameter = note.Document.GetElement(note.GetTypeId()).get_Parameter(BuiltInParameter.TEXT_SIZE);
+                Parameter parameter = note.Document.GetElement(note.GetTypeId()).get_Parameter(BuiltInParameter.TEXT_SIZE);
                 // Read-only or missing size parameters are left alone. Any exception is swallowed
                 // so one note cannot stop the drawing.
                 if (parameter != null && !parameter.IsReadOnly) {

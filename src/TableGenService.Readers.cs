@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
+using ClosedXML.Excel;
 
 namespace LookToolAddin
 {
@@ -81,14 +82,14 @@ namespace LookToolAddin
 
         private static TableData ReadExcelTableWithClosedXml(string path, string worksheetName, string regionName)
         {
-            using (ClosedXML.Excel.XLWorkbook workbook = new ClosedXML.Excel.XLWorkbook(path))
+            using (XLWorkbook workbook = new XLWorkbook(path))
             {
                 // A named region takes priority. Only when it cannot be resolved does the reader
                 // fall back to the used range of the named sheet or the first sheet.
-                ClosedXML.Excel.IXLRange usedRange = TryGetNamedRange(workbook, worksheetName, regionName);
+                IXLRange usedRange = TryGetNamedRange(workbook, worksheetName, regionName);
                 if (usedRange == null)
                 {
-                    ClosedXML.Excel.IXLWorksheet worksheet = !string.IsNullOrWhiteSpace(worksheetName) &&
+                    IXLWorksheet worksheet = !string.IsNullOrWhiteSpace(worksheetName) &&
                         workbook.Worksheets.Contains(worksheetName)
                             ? workbook.Worksheet(worksheetName)
                             : workbook.Worksheets.First();
@@ -103,10 +104,10 @@ namespace LookToolAddin
 
                 int firstRow = usedRange.RangeAddress.FirstAddress.RowNumber;
                 int firstColumn = usedRange.RangeAddress.FirstAddress.ColumnNumber;
-                foreach (ClosedXML.Excel.IXLRangeRow row in usedRange.Rows())
+                foreach (IXLRangeRow row in usedRange.Rows())
                 {
                     List<TableCellData> cells = new List<TableCellData>();
-                    foreach (ClosedXML.Excel.IXLCell cell in ((ClosedXML.Excel.IXLRangeBase)row).Cells())
+                    foreach (IXLCell cell in row.Cells())
                         cells.Add(GetCellData(cell, firstRow, firstColumn, usedRange.RowCount(), usedRange.ColumnCount()));
                     data.Rows.Add(cells);
                     data.RowHeights.Add(PointsToFeet(row.WorksheetRow().Height, 4, 35));
@@ -117,7 +118,7 @@ namespace LookToolAddin
                 data.ColumnCount = data.Rows.Count == 0
                     ? 0
                     : data.Rows.Max(row => row.Count);
-                foreach (ClosedXML.Excel.IXLRangeColumn column in usedRange.Columns())
+                foreach (IXLRangeColumn column in usedRange.Columns())
                 {
                     double width = column.WorksheetColumn().Width;
                     double pixels = ((256 * width) + 128) / 256 * 7;
@@ -138,7 +139,7 @@ namespace LookToolAddin
             }
         }
 
-        private static ClosedXML.Excel.IXLRange TryGetNamedRange(ClosedXML.Excel.XLWorkbook workbook, string worksheetName, string regionName)
+        private static IXLRange TryGetNamedRange(XLWorkbook workbook, string worksheetName, string regionName)
         {
             // "<Used Range>" is the sentinel for "no named region". Both it and a blank name fall
             // through to the used range.
@@ -147,7 +148,7 @@ namespace LookToolAddin
 
             if (!string.IsNullOrWhiteSpace(worksheetName) && workbook.Worksheets.Contains(worksheetName))
             {
-                ClosedXML.Excel.IXLWorksheet worksheet = workbook.Worksheet(worksheetName);
+                IXLWorksheet worksheet = workbook.Worksheet(worksheetName);
                 // Sheet-scoped names are checked before workbook-scoped ones, so a local name
                 // overrides a global one of the same name. Only the first range of a multi-range
                 // name is used.
@@ -161,7 +162,7 @@ namespace LookToolAddin
             return null;
         }
 
-        private static string GetCellText(ClosedXML.Excel.IXLCell cell)
+        private static string GetCellText(IXLCell cell)
         {
             try
             {
@@ -175,7 +176,7 @@ namespace LookToolAddin
             }
         }
 
-        private static TableCellData GetCellData(ClosedXML.Excel.IXLCell cell, int baseRow, int baseColumn, int rowCount, int columnCount)
+        private static TableCellData GetCellData(IXLCell cell, int baseRow, int baseColumn, int rowCount, int columnCount)
         {
             TableCellData data = new TableCellData
             {
@@ -187,7 +188,7 @@ namespace LookToolAddin
                 TextOrientation = GetClosedXmlTextOrientation(cell.Style.Alignment.TextRotation),
                 Bold = cell.Style.Font.Bold,
                 Italic = cell.Style.Font.Italic,
-                Underline = cell.Style.Font.Underline != ClosedXML.Excel.XLFontUnderlineValues.None,
+                Underline = cell.Style.Font.Underline != XLFontUnderlineValues.None,
                 FontSizeFeet = ExcelFontPointsToReferenceFeet(cell.Style.Font.FontSize),
                 FontName = cell.Style.Font.FontName
             };
@@ -195,14 +196,14 @@ namespace LookToolAddin
             return data;
         }
 
-        private static void ApplyClosedXmlMergeData(ClosedXML.Excel.IXLCell cell, TableCellData data, int baseRow, int baseColumn, int rowCount, int columnCount)
+        private static void ApplyClosedXmlMergeData(IXLCell cell, TableCellData data, int baseRow, int baseColumn, int rowCount, int columnCount)
         {
             try
             {
                 if (!cell.IsMerged())
                     return;
 
-                ClosedXML.Excel.IXLRange mergedRange = cell.MergedRange();
+                IXLRange mergedRange = cell.MergedRange();
                 int mergeFirstRow = mergedRange.RangeAddress.FirstAddress.RowNumber - baseRow;
                 int mergeFirstColumn = mergedRange.RangeAddress.FirstAddress.ColumnNumber - baseColumn;
                 int mergedRows = mergedRange.RowCount();
@@ -232,7 +233,7 @@ namespace LookToolAddin
             }
         }
 
-        private static int? GetClosedXmlColor(ClosedXML.Excel.XLColor color)
+        private static int? GetClosedXmlColor(XLColor color)
         {
             if (color == null)
                 return null;
@@ -255,22 +256,22 @@ namespace LookToolAddin
             }
         }
 
-        private static string GetClosedXmlAlignment(ClosedXML.Excel.XLAlignmentHorizontalValues alignment)
+        private static string GetClosedXmlAlignment(XLAlignmentHorizontalValues alignment)
         {
-            if (alignment == ClosedXML.Excel.XLAlignmentHorizontalValues.Center)
+            if (alignment == XLAlignmentHorizontalValues.Center)
                 return "Center";
-            if (alignment == ClosedXML.Excel.XLAlignmentHorizontalValues.Right)
+            if (alignment == XLAlignmentHorizontalValues.Right)
                 return "Right";
             // Every alignment other than Center or Right, including General and Justify, is
             // treated as left.
             return "Left";
         }
 
-        private static string GetClosedXmlVerticalAlignment(ClosedXML.Excel.XLAlignmentVerticalValues alignment)
+        private static string GetClosedXmlVerticalAlignment(XLAlignmentVerticalValues alignment)
         {
-            if (alignment == ClosedXML.Excel.XLAlignmentVerticalValues.Top)
+            if (alignment == XLAlignmentVerticalValues.Top)
                 return "Top";
-            if (alignment == ClosedXML.Excel.XLAlignmentVerticalValues.Bottom)
+            if (alignment == XLAlignmentVerticalValues.Bottom)
                 return "Bottom";
             return "Middle";
         }
@@ -325,7 +326,7 @@ namespace LookToolAddin
 
             try
             {
-                using (ClosedXML.Excel.XLWorkbook workbook = new ClosedXML.Excel.XLWorkbook(path))
+                using (XLWorkbook workbook = new XLWorkbook(path))
                 {
                     return workbook.Worksheets.First().Name;
                 }
