@@ -9,8 +9,7 @@ namespace LookToolAddin
         /// </summary>
         private static TableCellData GetComCellData(dynamic cell, int baseRow, int baseColumn, int rowCount, int columnCount)
         {
-            TableCellData result;
-            TableCellData tableCellData = result = new TableCellData
+            TableCellData data = new TableCellData
             {
                 Text = GetComCellText(cell),
                 BackgroundRgb = GetComOleColor(cell.Interior.Color),
@@ -24,10 +23,9 @@ namespace LookToolAddin
                 FontSizeFeet = GetComFontSize(cell.Font.Size),
                 FontName = GetComFontName(cell.Font.Name)
             };
-            // Merge data is added after the record is built, so it is written onto the same object
-            // that is returned.
-            ApplyComMergeData(cell, tableCellData, baseRow, baseColumn, rowCount, columnCount);
-            return result;
+            // Merge data is added after the record is built.
+            ApplyComMergeData(cell, data, baseRow, baseColumn, rowCount, columnCount);
+            return data;
         }
     }
 }

@@ -419,10 +419,10 @@ namespace LookToolAddin {
             // The header keeps at least one row and one column, because it is trimmed down to a
             // single cell rather than emptied. Trimming stops early at the first row or column
             // that Revit will not let go.
-            for (; section.NumberOfRows > 1 && section.CanRemoveRow(section.LastRowNumber); ) {
+            while (section.NumberOfRows > 1 && section.CanRemoveRow(section.LastRowNumber)) {
                 section.RemoveRow(section.LastRowNumber);
             }
-            for (; section.NumberOfColumns > 1 && section.CanRemoveColumn(section.LastColumnNumber); ) {
+            while (section.NumberOfColumns > 1 && section.CanRemoveColumn(section.LastColumnNumber)) {
                 section.RemoveColumn(section.LastColumnNumber);
             }
             while (section.NumberOfRows < rowCount) {
