@@ -20,24 +20,24 @@ namespace LookToolAddin
                     return;
                 }
                 mergeArea = cell.MergeArea;
-                int r = Convert.ToInt32(mergeArea.Row) - baseRow;
-                int s = Convert.ToInt32(mergeArea.Column) - baseColumn;
-                int x = Convert.ToInt32(mergeArea.Rows.Count);
-                int y = Convert.ToInt32(mergeArea.Columns.Count);
+                int mergeFirstRow = Convert.ToInt32(mergeArea.Row) - baseRow;
+                int mergeFirstColumn = Convert.ToInt32(mergeArea.Column) - baseColumn;
+                int mergedRows = Convert.ToInt32(mergeArea.Rows.Count);
+                int mergedColumns = Convert.ToInt32(mergeArea.Columns.Count);
                 // A block starting outside the table leaves data untouched.
-                if (r < 0 || s < 0 || r >= rowCount || s >= columnCount)
+                if (mergeFirstRow < 0 || mergeFirstColumn < 0 || mergeFirstRow >= rowCount || mergeFirstColumn >= columnCount)
                 {
                     return;
                 }
-                data.MergeFirstRow = r;
-                data.MergeFirstColumn = s;
+                data.MergeFirstRow = mergeFirstRow;
+                data.MergeFirstColumn = mergeFirstColumn;
                 // Span is clipped to the table edge and kept at least 1, e.g. a 5-row merge
                 // starting at table row 8 of 10 gives RowSpan 2.
-                data.RowSpan = Math.Max(1, Math.Min(x, rowCount - r));
-                data.ColumnSpan = Math.Max(1, Math.Min(y, columnCount - s));
+                data.RowSpan = Math.Max(1, Math.Min(mergedRows, rowCount - mergeFirstRow));
+                data.ColumnSpan = Math.Max(1, Math.Min(mergedColumns, columnCount - mergeFirstColumn));
                 data.IsMerged = data.RowSpan > 1 || data.ColumnSpan > 1;
                 // Only the top-left cell keeps its text.
-                data.IsMergeAnchor = r == Convert.ToInt32(cell.Row) - baseRow && s == Convert.ToInt32(cell.Column) - baseColumn;
+                data.IsMergeAnchor = mergeFirstRow == Convert.ToInt32(cell.Row) - baseRow && mergeFirstColumn == Convert.ToInt32(cell.Column) - baseColumn;
                 if (!data.IsMergeAnchor)
                 {
                     data.Text = string.Empty;

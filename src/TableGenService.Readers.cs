@@ -86,29 +86,29 @@ namespace LookToolAddin
             {
                 // A named region takes priority. Only when it cannot be resolved does the reader
                 // fall back to the used range of the named sheet or the first sheet.
-                IXLRange usedRange = TryGetNamedRange(workbook, worksheetName, regionName);
-                if (usedRange == null)
+                IXLRange range = TryGetNamedRange(workbook, worksheetName, regionName);
+                if (range == null)
                 {
                     IXLWorksheet worksheet = !string.IsNullOrWhiteSpace(worksheetName) &&
                         workbook.Worksheets.Contains(worksheetName)
                             ? workbook.Worksheet(worksheetName)
                             : workbook.Worksheets.First();
-                    usedRange = worksheet.RangeUsed();
+                    range = worksheet.RangeUsed();
                 }
 
                 TableData data = new TableData();
                 // If a sheet has no used cells, an empty table is returned with zero rows, zero
                 // columns and no widths.
-                if (usedRange == null)
+                if (range == null)
                     return data;
 
-                int firstRow = usedRange.RangeAddress.FirstAddress.RowNumber;
-                int firstColumn = usedRange.RangeAddress.FirstAddress.ColumnNumber;
-                foreach (IXLRangeRow row in usedRange.Rows())
+                int firstRow = range.RangeAddress.FirstAddress.RowNumber;
+                int firstColumn = range.RangeAddress.FirstAddress.ColumnNumber;
+                foreach (IXLRangeRow row in range.Rows())
                 {
                     List<TableCellData> cells = new List<TableCellData>();
                     foreach (IXLCell cell in row.Cells())
-                        cells.Add(GetCellData(cell, firstRow, firstColumn, usedRange.RowCount(), usedRange.ColumnCount()));
+                        cells.Add(GetCellData(cell, firstRow, firstColumn, range.RowCount(), range.ColumnCount()));
                     data.Rows.Add(cells);
                     data.RowHeights.Add(PointsToFeet(row.WorksheetRow().Height, 4, 35));
                 }
@@ -118,7 +118,7 @@ namespace LookToolAddin
                 data.ColumnCount = data.Rows.Count == 0
                     ? 0
                     : data.Rows.Max(row => row.Count);
-                foreach (IXLRangeColumn column in usedRange.Columns())
+                foreach (IXLRangeColumn column in range.Columns())
                 {
                     double width = column.WorksheetColumn().Width;
                     double pixels = ((256 * width) + 128) / 256 * 7;
