@@ -31,7 +31,7 @@ namespace LookToolAddin
         public bool Bold { get; set; }
         public bool Italic { get; set; }
         public bool Underline { get; set; }
-        public double? FontSizeFeet { get; set; }
+        public double? ScheduleTextSize { get; set; }
         public string FontName { get; set; }
         public bool IsMerged { get; set; }
         public bool IsMergeAnchor { get; set; }

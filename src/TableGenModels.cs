@@ -102,7 +102,7 @@ namespace LookToolAddin
             get { return MillimetersToInternalLength(TextSizeMillimeters); }
         }
 
-        public double ExcelFontPointsToFeet(double points)
+        public double ExcelFontPointsToScheduleTextSize(double points)
         {
             // Zero or negative point sizes fall back to the configured table text size.
             if (points <= 0d)

@@ -20,7 +20,7 @@ namespace LookToolAddin
                 Bold = SafeComBool(cell.Font.Bold),
                 Italic = SafeComBool(cell.Font.Italic),
                 Underline = GetComUnderline(cell.Font.Underline),
-                FontSizeFeet = GetComFontSize(cell.Font.Size),
+                ScheduleTextSize = GetComFontSize(cell.Font.Size),
                 FontName = GetComFontName(cell.Font.Name)
             };
             // Merge data is added after the record is built.

@@ -106,14 +106,14 @@ namespace LookToolAddin
         {
             try
             {
-                return ExcelFontPointsToReferenceFeet(Convert.ToDouble(value));
+                return ExcelFontPointsToScheduleTextSize(Convert.ToDouble(value));
             }
             catch { return null; }
         }
 
-        private static double ExcelFontPointsToReferenceFeet(double points)
+        private static double ExcelFontPointsToScheduleTextSize(double points)
         {
-            return RenderSettings.ExcelFontPointsToFeet(points);
+            return RenderSettings.ExcelFontPointsToScheduleTextSize(points);
         }
 
         private static string GetComFontName(dynamic value)

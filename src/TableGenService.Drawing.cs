@@ -615,8 +615,8 @@ namespace LookToolAddin {
         private static double GetScheduleTextSize(TableCellData cell, double rowHeightFeet) {
             // Only a positive font size from the cell is used; otherwise the configured schedule
             // text size applies. The row height is not consulted.
-            if (cell.FontSizeFeet.HasValue && cell.FontSizeFeet.Value > 0) {
-                return cell.FontSizeFeet.Value;
+            if (cell.ScheduleTextSize.HasValue && cell.ScheduleTextSize.Value > 0) {
+                return cell.ScheduleTextSize.Value;
             }
             return RenderSettings.ScheduleTableTextSize;
         }

@@ -189,7 +189,7 @@ namespace LookToolAddin
                 Bold = cell.Style.Font.Bold,
                 Italic = cell.Style.Font.Italic,
                 Underline = cell.Style.Font.Underline != XLFontUnderlineValues.None,
-                FontSizeFeet = ExcelFontPointsToReferenceFeet(cell.Style.Font.FontSize),
+                ScheduleTextSize = ExcelFontPointsToScheduleTextSize(cell.Style.Font.FontSize),
                 FontName = cell.Style.Font.FontName
             };
             ApplyClosedXmlMergeData(cell, data, baseRow, baseColumn, rowCount, columnCount);
