@@ -32,8 +32,7 @@ namespace LookToolAddin
                 // A value of zero or below resets to 2.5; any other value is clamped to 0.5–20, so
                 // 0.2 becomes 0.5 and 35 becomes 20. Change is raised even when the value is
                 // unchanged.
-                double v = value <= 0 ? 2.5 : System.Math.Max(0.5, System.Math.Min(20.0, value));
-                _textSizeMillimeters = v;
+                _textSizeMillimeters = value <= 0 ? 2.5 : System.Math.Max(0.5, System.Math.Min(20.0, value));
                 OnChanged(nameof(TextSizeMillimeters));
             }
         }
